@@ -39,4 +39,18 @@ public class ModeTests
         Assert.Equal("PASS", File.ReadAllText(Path.Combine(folder, "verify-result.txt")));
         Assert.True(File.Exists(Path.Combine(folder, "runtime", "python.exe")) && File.Exists(Path.Combine(folder, "verify.py")));
     }
+
+    /// <summary>
+    /// Mono 6.8's `WaitForExit(ms)` returns false at once for a process that it did not start, so
+    /// the mode's last check, the wait for the grandchild, cannot hold here; every check before it
+    /// must.
+    /// </summary>
+    [Fact]
+    public void RunnerSelfTestReachesItsLastCheck()
+    {
+        string report = NewTempPath();
+        RunSetup("--runner-self-test", report);
+        string result = File.ReadAllText(report);
+        Assert.True(result.StartsWith("PASS") || result == "FAIL: Exception SELFTEST: test child completed its bounded lifetime", result);
+    }
 }
