@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
@@ -16,26 +17,41 @@ public class WizardTests : IDisposable
     const string Code = "AB12-CD34";
     static readonly string Key = new string('k', 32);
     readonly string service = Path.Combine(Path.GetTempPath(), "ZalnoniaService-" + Guid.NewGuid().ToString("N"));
+    readonly List<Setup> forms = new List<Setup>();
     readonly string pairing = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".zalnonia-remote", "device.json");
 
     /// <summary>
-    /// Sets up what stubs/start sets up: PATH with the PowerShell tool, ZALNONIA_SERVICE, and
-    /// stubs/windows as the working directory, against which Mono resolves PowerShell's path.
+    /// Sets up what stubs/start sets up: PATH with the PowerShell tool and stubs/windows as the
+    /// working directory, against which Mono resolves PowerShell's path.
+    /// </summary>
+    static WizardTests()
+    {
+        string root = Path.GetDirectoryName(typeof(WizardTests).Assembly.Location);
+        while (!Directory.Exists(Path.Combine(root, "stubs", "windows"))) root = Path.GetDirectoryName(root);
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(root, ".tools") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        Directory.SetCurrentDirectory(Path.Combine(root, "stubs", "windows"));
+    }
+
+    /// <summary>
+    /// A new, empty Connect service for each test, and no saved pairing.
     /// </summary>
     public WizardTests()
     {
         Assert.True(pairing.StartsWith(Path.GetTempPath()), "run the tests with a temporary HOME, as test.sh does");
-        string root = Path.GetDirectoryName(typeof(WizardTests).Assembly.Location);
-        while (!Directory.Exists(Path.Combine(root, "stubs", "windows"))) root = Path.GetDirectoryName(root);
-        Environment.SetEnvironmentVariable("PATH", Path.Combine(root, ".tools") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         Environment.SetEnvironmentVariable("ZALNONIA_SERVICE", service);
-        Directory.SetCurrentDirectory(Path.Combine(root, "stubs", "windows"));
         Directory.CreateDirectory(Path.Combine(service, "invitations"));
         Directory.CreateDirectory(Path.Combine(service, "devices"));
         if (Directory.Exists(Path.GetDirectoryName(pairing))) Directory.Delete(Path.GetDirectoryName(pairing), true);
     }
 
-    public void Dispose() { Directory.Delete(service, true); }
+    /// <summary>
+    /// Closing, unlike disposing, stops the form's timer and deletes its extracted folder.
+    /// </summary>
+    public void Dispose()
+    {
+        foreach (Setup form in forms) if (!form.IsDisposed) form.Close();
+        Directory.Delete(service, true);
+    }
 
     void Issue(string code, string key) { File.WriteAllText(Path.Combine(service, "invitations", code), key); }
 
@@ -59,10 +75,11 @@ public class WizardTests : IDisposable
     /// Shows the form with the synchronization context that `Application.Run` would install, so the
     /// handlers' awaits come back to this thread.
     /// </summary>
-    static Setup Open(params string[] args)
+    Setup Open(params string[] args)
     {
         SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         Setup form = new Setup(args);
+        forms.Add(form);
         form.Show();
         return form;
     }
@@ -94,71 +111,61 @@ public class WizardTests : IDisposable
     {
         Issue(Code, Key);
         string[] args = { "connect", "remote", "https://zalnoniaconnect.example", Code, Key };
-        using (Setup form = Open(args))
-        {
-            Field<CheckBox>(form, "consent").Checked = true;
-            Field<Button>(form, "install").PerformClick();
-            form.Close();
-            Assert.False(form.IsDisposed, "Close during an install is refused");
-            Pump(() => !Field<bool>(form, "busy"), 240);
-            Assert.Equal("Installed and activated", State(form));
-            Assert.Equal(100, Field<ProgressBar>(form, "progress").Value);
-            string extracted = Field<string>(form, "workDir");
-            Assert.True(Directory.Exists(extracted));
-            form.Close();
-            Assert.False(Directory.Exists(extracted), "closing deletes the extracted folder");
-        }
+        Setup form = Open(args);
+        Field<CheckBox>(form, "consent").Checked = true;
+        Field<Button>(form, "install").PerformClick();
+        form.Close();
+        Assert.False(form.IsDisposed, "Close during an install is refused");
+        Pump(() => !Field<bool>(form, "busy"), 240);
+        Assert.Equal("Installed and activated", State(form));
+        Assert.Equal(100, Field<ProgressBar>(form, "progress").Value);
+        string extracted = Field<string>(form, "workDir");
+        Assert.True(Directory.Exists(extracted));
+        form.Close();
+        Assert.False(Directory.Exists(extracted), "closing deletes the extracted folder");
         Assert.True(File.Exists(pairing));
         Assert.False(File.Exists(Path.Combine(service, "invitations", Code)), "enrolment uses the invitation up");
-        using (Setup form = Open(args))
-        {
-            Install(form);
-            Assert.Equal("Invalid or expired pairing invitation", State(form));
-        }
+        Setup again = Open(args);
+        Install(again);
+        Assert.Equal("Invalid or expired pairing invitation", State(again));
     }
 
     [Fact]
     public void TypedInvitationNeedsAValidKey()
     {
         Issue(Code, Key);
-        using (Setup form = Open("connect"))
-        {
-            Field<TextBox>(form, "code").Text = Code;
-            Field<TextBox>(form, "secret").Text = "short";
-            Field<CheckBox>(form, "consent").Checked = true;
-            Assert.False(Field<Button>(form, "install").Enabled);
-            Field<TextBox>(form, "secret").Text = Key;
-            Assert.True(Field<Button>(form, "install").Enabled);
-            Install(form);
-            Assert.Equal("Installed and activated", State(form));
-        }
+        Setup form = Open("connect");
+        Field<TextBox>(form, "code").Text = Code;
+        Field<TextBox>(form, "secret").Text = "short";
+        Field<CheckBox>(form, "consent").Checked = true;
+        Assert.False(Field<Button>(form, "install").Enabled);
+        Field<TextBox>(form, "secret").Text = Key;
+        Assert.True(Field<Button>(form, "install").Enabled);
+        Install(form);
+        Assert.Equal("Installed and activated", State(form));
     }
 
     [Fact]
     public void SavedPairingIsCheckedAndRevocationAsksForANewFile()
     {
         Paired("online");
-        using (Setup form = Open())
-        {
-            PumpUntilState(form, "Already connected");
-            SetDevice("revoked");
-            Field<Button>(form, "check").PerformClick();
-            PumpUntilState(form, "This saved link is no longer authorized");
-            Assert.Equal("Get new connection file", Field<Button>(form, "install").Text);
-        }
+        Setup form = Open();
+        PumpUntilState(form, "Already connected");
+        SetDevice("revoked");
+        Field<Button>(form, "check").PerformClick();
+        PumpUntilState(form, "This saved link is no longer authorized");
+        Assert.Equal("Get new connection file", Field<Button>(form, "install").Text);
     }
 
     [Fact]
     public void OfflineDeviceIsRetriedUntilOnline()
     {
         Paired("offline");
-        using (Setup form = Open())
-        {
-            PumpUntilState(form, "Not activated — connection not confirmed");
-            Install(form);
-            Assert.Equal("Installed — waiting for connection confirmation", State(form));
-            SetDevice("online");
-            PumpUntilState(form, "Installed and activated", 30);
-        }
+        Setup form = Open();
+        PumpUntilState(form, "Not activated — connection not confirmed");
+        Install(form);
+        Assert.Equal("Installed — waiting for connection confirmation", State(form));
+        SetDevice("online");
+        PumpUntilState(form, "Installed and activated", 30);
     }
 }

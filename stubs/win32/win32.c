@@ -63,18 +63,18 @@ uint32_t GetFileType(intptr_t handle)
 /* The inherit bit (1) is the descriptor's close-on-exec flag, inverted. */
 int GetHandleInformation(intptr_t handle, uint32_t *flags)
 {
-    int fd = fcntl(handle, F_GETFD);
-    if (fd < 0) return 0;
-    *flags = fd & FD_CLOEXEC ? 0 : 1;
+    int bits = fcntl(handle, F_GETFD);
+    if (bits < 0) return 0;
+    *flags = bits & FD_CLOEXEC ? 0 : 1;
     return 1;
 }
 
 int SetHandleInformation(intptr_t handle, uint32_t mask, uint32_t flags)
 {
-    int fd = fcntl(handle, F_GETFD);
-    if (fd < 0) return 0;
-    if (mask & 1) fd = flags & 1 ? fd & ~FD_CLOEXEC : fd | FD_CLOEXEC;
-    return fcntl(handle, F_SETFD, fd) == 0;
+    int bits = fcntl(handle, F_GETFD);
+    if (bits < 0) return 0;
+    if (mask & 1) bits = flags & 1 ? bits & ~FD_CLOEXEC : bits | FD_CLOEXEC;
+    return fcntl(handle, F_SETFD, bits) == 0;
 }
 
 /* "NUL" is /dev/null. Like a Windows handle, the new descriptor is not inherited until made so. */
@@ -136,7 +136,7 @@ static int split(const char *p, char *out, char **argv, int max)
  */
 int CreateProcessW(const uint16_t *app, uint16_t *commandLine, void *processSecurity, void *threadSecurity, int inheritHandles, uint32_t flags, void *environment, const uint16_t *directory, STARTUPINFO *startup, PROCESSINFO *info)
 {
-    static char line[32768], words[32768], program[4096], folder[4096], mono[4096];
+    char line[32768], words[32768], program[4096], folder[4096], mono[4096];
     char *argv[1026], magic[2] = { 0 };
     int report[2], failure;
     /* argv[2] on are the command line's words; argv[1] is left for Mono. */
