@@ -541,11 +541,12 @@ internal class Setup : Form
         {
             await EnsurePayload();
             // When reusing a saved link, a quick probe runs first, so a revoked or unpaired link
-            // stops here instead of reinstalling files.
+            // stops here instead of reinstalling files. It asks for a new link directly, because
+            // `ConnectionResult` drops results in manual mode even with empty fields.
             if (code.Length == 0)
             {
                 int probed = await Probe(0, 0);
-                if (probed == 10 || probed == 13) { ConnectionResult(probed); return; }
+                if (probed == 10 || probed == 13) { RequireNewInvitation(probed == 13 ? "revoked" : "unpaired", "newLinkHelp", false, false); return; }
             }
             Func<int> verify = new Func<int>(Verify);
             // Any non-zero result from the runtime check goes to the catch below as a failure.

@@ -155,6 +155,9 @@ public class WizardTests : IDisposable
         Field<Button>(form, "check").PerformClick();
         PumpUntilState(form, "This saved link is no longer authorized");
         Assert.Equal("Get new connection file", Field<Button>(form, "install").Text);
+        Setup manual = Open("connect");
+        Install(manual);
+        Assert.Equal("This saved link is no longer authorized", State(manual));
     }
 
     [Fact]
