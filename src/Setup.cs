@@ -327,9 +327,8 @@ internal class Setup : Form
         progress.Value = upToDate ? 100 : phase;
         progress.Visible = visibleProgress || upToDate;
         UseWaitCursor = visibleProgress;
-        Color activeColor = consent.Checked ? Green : Red;
         consentPanel.BackColor = consent.Checked ? PaleGreen : PaleRed;
-        consent.ForeColor = consentPrompt.ForeColor = activeColor;
+        consent.ForeColor = consentPrompt.ForeColor = consent.Checked ? Green : Red;
         consentPrompt.Text = consent.Checked ? (upToDate ? T("Installation and activation complete", "Installation und Aktivierung abgeschlossen", "اكتمل التثبيت والتفعيل") : T("Approved — ready to install", "Zugestimmt — bereit zur Installation", "تمت الموافقة — جاهز للتثبيت")) : T("Tick this box to continue", "Dieses Kästchen zum Fortfahren markieren", "ضع علامة الصح هنا للمتابعة");
         // Hidden while a new connection file is needed, because consent is irrelevant then. After
         // success it stays visible only if the box was ticked.
@@ -352,7 +351,7 @@ internal class Setup : Form
     /// an empty key.
     /// </summary>
     bool HasFreshInvitation() { return code.Text.Trim().Length > 0 && ValidInvitation(code.Text.Trim().ToUpperInvariant(), secret.Text.Trim()); }
-    void UpdateInvitationView() { bool manual = manualInvitation; codeLabel.Visible = secretLabel.Visible = code.Visible = secret.Visible = manual; pairingHint.Visible = !manual; }
+    void UpdateInvitationView() { codeLabel.Visible = secretLabel.Visible = code.Visible = secret.Visible = manualInvitation; pairingHint.Visible = !manualInvitation; }
     /// <summary>
     /// Resets to the "needs a new link" state and stops retries. Clearing consent fires its
     /// handler, which may set a state, so the explicit `SetState` after it has the final word.
@@ -548,9 +547,8 @@ internal class Setup : Form
                 int probed = await Probe(0, 0);
                 if (probed == 10 || probed == 13) { RequireNewInvitation(probed == 13 ? "revoked" : "unpaired", "newLinkHelp", false, false); return; }
             }
-            Func<int> verify = new Func<int>(Verify);
             // Any non-zero result from the runtime check goes to the catch below as a failure.
-            if (await Task.Run(verify) != 0) throw new IOException("RUNTIME_CHECK_FAILED");
+            if (await Task.Run(() => Verify()) != 0) throw new IOException("RUNTIME_CHECK_FAILED");
             phase = 25; SetState("install", "", Amber);
             string ps = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "System32", "WindowsPowerShell", "v1.0", "powershell.exe");
             // `since` is taken as Unix seconds before the install starts, so the later probe can
